@@ -287,6 +287,10 @@ namespace ValraRix
                         {
                             HasDs = Constants.kTrue;
                         }
+                        else if (info.AliveType == MessageDetails.Alive.ePreamp)
+                        {
+                            HasPreamp = Constants.kTrue;
+                        }
                         else if (info.AliveType == MessageDetails.Alive.eCd)
                         {
                             HasCd = Constants.kTrue;
@@ -1212,6 +1216,10 @@ namespace ValraRix
                     if (tokens[1] == "Ds")
                     {
                         info.AliveType = MessageDetails.Alive.eDs;
+                    }
+                    else if (tokens[1] == "Preamp")
+                    {
+                        info.AliveType = MessageDetails.Alive.ePreamp;
                     }
                     else if (tokens[1] == "Cd")
                     {
