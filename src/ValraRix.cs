@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Sockets;
 
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.Reflection;
 using Crestron.SimplSharp.CrestronXmlLinq;
 
 namespace ValraRix
