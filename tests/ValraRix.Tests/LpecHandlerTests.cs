@@ -91,7 +91,7 @@ namespace ValraRix.Tests
 
         private static string DsProduct(string aSourceXml, int aSourceCount, int aSourceIndex)
         {
-            return "EVENT 1 0 ModelName \"Klimax DS\" ProductName \"Klimax DS\" SourceCount \"" + aSourceCount + "\" SourceXml \"" + aSourceXml +
+            return "EVENT 1 0 ModelName \"Stream DS\" ProductName \"Stream DS\" SourceCount \"" + aSourceCount + "\" SourceXml \"" + aSourceXml +
                 "\" SourceIndex \"" + aSourceIndex + "\"";
         }
 
@@ -99,7 +99,7 @@ namespace ValraRix.Tests
         {
             Feed("ALIVE Ds 1", "ALIVE Preamp 2",
                 "EVENT 2 0 ModelName \"Preamp\" SourceCount \"4\" SourceXml \"" +
-                SourceXml("Analog1,Analog,true", "Klimax DS,Analog,true", "Analog3,Analog,true", "Phono,Analog,true") + "\" SourceIndex \"1\"",
+                SourceXml("Analog1,Analog,true", "Stream DS,Analog,true", "Analog3,Analog,true", "Phono,Analog,true") + "\" SourceIndex \"1\"",
                 DsProduct(SourceXml("Playlist,Playlist,true", "Radio,Radio,true", "Songcast,Receiver,true"), 3, 1));
         }
 
@@ -132,7 +132,7 @@ namespace ValraRix.Tests
         public void Job3_ProductStateComesFromTheStreamerWhenPresent()
         {
             Feed("ALIVE Ds 1", "ALIVE Preamp 2",
-                "EVENT 1 0 ModelName \"Klimax DS\" Standby \"true\" ProductRoom \"Living Room\" Attributes \"Info Volume App:Config=http://localhost/ds Time\"",
+                "EVENT 1 0 ModelName \"Stream DS\" Standby \"true\" ProductRoom \"Living Room\" Attributes \"Info Volume App:Config=http://localhost/ds Time\"",
                 "EVENT 2 0 ModelName \"Preamp\" Standby \"false\" ProductRoom \"Hall\" Attributes \"App:Config=http://localhost/preamp\"");
             Assert.Equal(Constants.kTrue, iHandler.Standby);
             Assert.Equal("Living Room", iHandler.RoomName);
