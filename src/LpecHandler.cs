@@ -1450,6 +1450,9 @@ namespace ValraRix
         {
             ParseSourceXml(aEscapedSourceXml, false, true);
             CombineSourceLists();
+            // The merged count rests on this list, which comes after the preamp's count in its event.
+            SourceCount = GetCombinationSourceCount();
+            SourceCountChanged = Constants.kTrue;
         }
 
         private void ParseSourceXml(string aEscapedSourceXml, bool aIsDs, bool aIsPreamp)

@@ -95,12 +95,14 @@ namespace ValraRix.Tests
                 "\" SourceIndex \"" + aSourceIndex + "\"";
         }
 
+        private static readonly string kPreampProduct = "EVENT 2 0 ModelName \"Preamp\" SourceCount \"4\" SourceXml \"" +
+            SourceXml("Analog1,Analog,true", "Stream DS,Analog,true", "Analog3,Analog,true", "Phono,Analog,true") + "\" SourceIndex \"1\"";
+
+        private static readonly string kStreamerProduct = DsProduct(SourceXml("Playlist,Playlist,true", "Radio,Radio,true", "Songcast,Receiver,true"), 3, 1);
+
         private void SetUpStreamerAndPreamp()
         {
-            Feed("ALIVE Ds 1", "ALIVE Preamp 2",
-                "EVENT 2 0 ModelName \"Preamp\" SourceCount \"4\" SourceXml \"" +
-                SourceXml("Analog1,Analog,true", "Stream DS,Analog,true", "Analog3,Analog,true", "Phono,Analog,true") + "\" SourceIndex \"1\"",
-                DsProduct(SourceXml("Playlist,Playlist,true", "Radio,Radio,true", "Songcast,Receiver,true"), 3, 1));
+            Feed("ALIVE Ds 1", "ALIVE Preamp 2", kPreampProduct, kStreamerProduct);
         }
 
         [Fact]
@@ -167,6 +169,11 @@ namespace ValraRix.Tests
 
             Feed("EVENT 2 1 SourceIndex \"2\"");
             Assert.Equal(4, iHandler.SourceIndex);
+
+            // The preamp's count comes before its list in the same event, when the streamer's event came first.
+            LpecHandler streamerFirst = NewHandler();
+            Feed(streamerFirst, "ALIVE Ds 1", "ALIVE Preamp 2", kStreamerProduct, kPreampProduct);
+            Assert.Equal(6, streamerFirst.SourceCount);
         }
 
         [Fact]
