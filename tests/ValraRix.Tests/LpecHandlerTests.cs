@@ -106,7 +106,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job1_AliveSetsDevicesAndEachLineGivesItsMessageType()
+        public void AliveSetsDevicesAndEachLineGivesItsMessageType()
         {
             Assert.Equal(1, Feed("ALIVE Ds 1"));
             Feed("ALIVE Preamp 2", "ALIVE Cd 3", "ALIVE MediaRenderer 4");
@@ -118,7 +118,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job2_VolumeServiceSetsVolumeAndMute()
+        public void VolumeServiceSetsVolumeAndMute()
         {
             Feed("EVENT 3 0 Volume \"40\" Mute \"true\" Balance \"0\"");
             Assert.Equal(40, iHandler.Volume);
@@ -131,7 +131,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job3_ProductStateComesFromTheStreamerWhenPresent()
+        public void ProductStateComesFromTheStreamerWhenPresent()
         {
             Feed("ALIVE Ds 1", "ALIVE Preamp 2",
                 "EVENT 1 0 ModelName \"Stream DS\" Standby \"true\" ProductRoom \"Living Room\" Attributes \"Info Volume App:Config=http://localhost/ds Time\"",
@@ -146,7 +146,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job4_OneDeviceSourceListGivesVisibleList()
+        public void OneDeviceSourceListGivesVisibleList()
         {
             Feed("ALIVE Ds 1", DsProduct(SourceXml("Playlist,Playlist,true", "Radio,Radio,false", "Analog,Analog,true"), 3, 2));
             Assert.Equal(3, iHandler.SourceCount);
@@ -158,7 +158,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job5_StreamerAndPreampSourceListsAreMerged()
+        public void StreamerAndPreampSourceListsAreMerged()
         {
             SetUpStreamerAndPreamp();
             Assert.Equal(Constants.kTrue, iHandler.HasPreamp);
@@ -177,7 +177,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job6_SetSourceIndexBuildsTheActionsForEachDevice()
+        public void SetSourceIndexBuildsTheActionsForEachDevice()
         {
             SetUpStreamerAndPreamp();
             Assert.Equal("ACTION Ds/Product 1 SetSourceIndex \"0\"\r\nACTION Preamp/Product 1 SetSourceIndex \"1\"\r\n", iHandler.SetSourceIndex(0));
@@ -193,7 +193,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job7_InfoServiceFillsNowPlaying()
+        public void InfoServiceFillsNowPlaying()
         {
             string metadata = Didl("<dc:title>So What</dc:title><upnp:artist role=\"Performer\">Miles Davis</upnp:artist>" +
                 "<upnp:artist role=\"Composer\">Davis</upnp:artist><upnp:artist role=\"Conductor\">Evans</upnp:artist>" +
@@ -218,7 +218,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job8_TimeServiceGivesElapsedRemainingAndSeekable()
+        public void TimeServiceGivesElapsedRemainingAndSeekable()
         {
             Feed("EVENT 6 0 TrackCount \"1\" Duration \"3725\" Seconds \"65\"");
             Assert.Equal(Constants.kTrue, iHandler.TimeChanged);
@@ -228,7 +228,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job9_PlaylistGivesTracksAndReadsTheirMetadata()
+        public void PlaylistGivesTracksAndReadsTheirMetadata()
         {
             iHandler.SetSubscriptionCount(1);
             Feed("EVENT 4 0 Shuffle \"true\" Repeat \"false\" Id \"22\" IdArray \"" + Ids(21, 22) + "\" TransportState \"Stopped\"");
@@ -246,7 +246,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job10_RadioGivesChannelsAndReadsThemInBlocksOf40()
+        public void RadioGivesChannelsAndReadsThemInBlocksOf40()
         {
             Feed("EVENT 3 0 ChannelsMax \"100\" Id \"2\" IdArray \"" + Ids(Enumerable.Range(1, 41).ToArray()) + "\" TransportState \"Playing\"");
             Assert.Equal(41, iHandler.ChannelCount);
@@ -262,7 +262,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job11_ChannelSteppingWrapsAtBothEnds()
+        public void ChannelSteppingWrapsAtBothEnds()
         {
             Feed("EVENT 3 0 ChannelsMax \"100\" Id \"13\" IdArray \"" + Ids(11, 12, 13) + "\"");
             Pump();
@@ -277,7 +277,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job12_SenderAndReceiverFillSongcastInfo()
+        public void SenderAndReceiverFillSongcastInfo()
         {
             Feed("EVENT 3 0 ChannelsMax \"100\" ProtocolInfo \"http-get:*:*:*\" Metadata \"" + Track("Station") + "\"");
             Assert.Equal(Constants.kFalse, iHandler.ReceiverInfoChanged);
@@ -293,7 +293,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job13_TransportStateFollowsTheCurrentSourceType()
+        public void TransportStateFollowsTheCurrentSourceType()
         {
             Feed("ALIVE Ds 1", DsProduct(SourceXml("Playlist,Playlist,true", "Radio,Radio,true", "Songcast,Receiver,true", "Analog,Analog,true"), 4, 1),
                 "EVENT 3 0 ChannelsMax \"100\" TransportState \"Playing\"",
@@ -310,7 +310,7 @@ namespace ValraRix.Tests
         }
 
         [Fact]
-        public void Job14_DisconnectReturnsEverythingToItsStart()
+        public void DisconnectReturnsEverythingToItsStart()
         {
             Feed("ALIVE Ds 1", DsProduct(SourceXml("Playlist,Playlist,true"), 1, 0), "EVENT 3 0 Volume \"40\"",
                 "EVENT 4 0 Shuffle \"true\" Id \"1\" IdArray \"" + Ids(1, 2) + "\"", "EVENT 5 0 BitRate \"320000\" Metadata \"" + Track("Song") + "\"");
