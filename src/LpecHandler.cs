@@ -739,7 +739,7 @@ namespace ValraRix
                 {
                     try
                     {
-                        if (value.Contains("Volume"))
+                        if (value.Contains(kVolumeAttribute))
                         {
                             HasVolume = Constants.kTrue;
                             HasVolumeChanged = Constants.kTrue;
@@ -759,7 +759,7 @@ namespace ValraRix
                 {
                     try
                     {
-                        if (value.Contains("Volume"))
+                        if (value.Contains(kVolumeAttribute))
                         {
                             HasVolume = Constants.kTrue;
                             HasVolumeChanged = Constants.kTrue;
