@@ -1633,13 +1633,13 @@ namespace ValraRix
             }
         }
 
-        private void ParseAudioItemListXml(string aUnescapedChannelListXml, AudioItem[] aAudioItemList)
+        private void ParseAudioItemListXml(string aUnescapedAudioItemListXml, AudioItem[] aAudioItemList)
         {
-            if (aUnescapedChannelListXml != null)
+            if (aUnescapedAudioItemListXml != null)
             {
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.ConformanceLevel = ConformanceLevel.Auto;
-                XmlReader xr = new XmlReader(aUnescapedChannelListXml, settings);
+                XmlReader xr = new XmlReader(aUnescapedAudioItemListXml, settings);
                 try
                 {
                     int id = -1;

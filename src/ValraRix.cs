@@ -338,7 +338,7 @@ namespace ValraRix
                         // role is kept.
                         foreach (XElement item in xdoc.Descendants(objectItem))
                         {
-                            foreach (XElement item2 in item.Descendants(artistDescriptor))
+                            foreach (XElement artist in item.Descendants(artistDescriptor))
                             {
                                 try
                                 {
@@ -346,21 +346,21 @@ namespace ValraRix
                                     // of document; a later Performer or unroled artist overwrites
                                     // the first-item artist picked up above, and any other role
                                     // value is ignored.
-                                    if (item2.Attribute("role") == null || item2.Attribute("role").Value == "" || item2.Attribute("role").Value == "Performer")
+                                    if (artist.Attribute("role") == null || artist.Attribute("role").Value == "" || artist.Attribute("role").Value == "Performer")
                                     {
-                                        tempArtist = item2.Value;
+                                        tempArtist = artist.Value;
                                     }
-                                    else if (item2.Attribute("role").Value == "Composer")
+                                    else if (artist.Attribute("role").Value == "Composer")
                                     {
-                                        aComposer = item2.Value;
+                                        aComposer = artist.Value;
                                     }
-                                    else if (item2.Attribute("role").Value == "Conductor")
+                                    else if (artist.Attribute("role").Value == "Conductor")
                                     {
-                                        aConductor = item2.Value;
+                                        aConductor = artist.Value;
                                     }
-                                    else if (item2.Attribute("role").Value == "AlbumArtist")
+                                    else if (artist.Attribute("role").Value == "AlbumArtist")
                                     {
-                                        aAlbumArtist = item2.Value;
+                                        aAlbumArtist = artist.Value;
                                     }
                                 }
                                 catch
